@@ -67,18 +67,6 @@ namespace WZCNet
     };
 
     // NDIS structs & constants/enums
-    public enum NDIS_802_11_AUTHENTICATION_MODE
-    {
-        /// <summary>
-        /// Order matters: the enum values are the numeric codes the driver exchanges, starting at
-        /// zero.
-        /// </summary>
-        Ndis802_11AuthModeOpen,
-        Ndis802_11AuthModeShared,
-        Ndis802_11AuthModeAutoSwitch,
-        Ndis802_11AuthModeMax
-    };
-
     [StructLayout(LayoutKind.Sequential)]
     public struct NDIS_802_11_CONFIGURATION
     {
@@ -100,14 +88,6 @@ namespace WZCNet
         uint HopSet;
         uint DwellTime;
     }
-
-    public enum NDIS_802_11_NETWORK_INFRASTRUCTURE
-    {
-        Ndis802_11IBSS,
-        Ndis802_11Infrastructure,
-        Ndis802_11AutoUnknown,
-        Ndis802_11InfrastructureMax
-    };
 
     public enum NDIS_802_11_NETWORK_TYPE
     {
