@@ -62,7 +62,7 @@ namespace WZCNet
 		internal string ssid="";
 		internal NDIS_802_11_NETWORK_INFRASTRUCTURE inf=NDIS_802_11_NETWORK_INFRASTRUCTURE.Ndis802_11Infrastructure;
 		/// <summary>
-		/// The internal constructor never sets auth, so APs built by it always report AuthModeOpen.
+		/// The internal constructor never sets auth; WZCManager.GetAPList sets it afterwards.
 		/// </summary>
 		internal NDIS_802_11_AUTHENTICATION_MODE auth=NDIS_802_11_AUTHENTICATION_MODE.Ndis802_11AuthModeOpen;
 
@@ -305,7 +305,7 @@ namespace WZCNet
 		/// <summary>
 		///  warm cached list of APs
 		/// </summary>
-		/// <returns>list of APs or NULL if list empty</returns>
+		/// <returns>list of APs, empty if there are none</returns>
 		public AccessPoint[] GetAPList()
 		{
 			return WZCManager.GetAPList(this, WZCManager.SCANTYPE.available);
@@ -325,7 +325,7 @@ namespace WZCNet
 		/// <summary>
 		/// list of preferred APs
 		/// </summary>
-		/// <returns>List of APs or NULL if list empty</returns>
+		/// <returns>List of APs, empty if there are none</returns>
 		public AccessPoint[] GetPrefferedList()
 		{
 			return WZCManager.GetAPList(this, WZCManager.SCANTYPE.preffered);

@@ -442,6 +442,115 @@ namespace WZCNet
             }
         }
 
+        /// <summary>
+        /// An INTF_ENTRY naming the device: its GUID is copied into LocalAlloc'd memory, which
+        /// the caller frees.
+        /// </summary>
+        private static INTF_ENTRY NewEntry(WZCDevice dev)
+        {
+            INTF_ENTRY entry = new INTF_ENTRY();
+            entry.wszGuid = LocalAlloc(MemoryAllocFlags.LPtr, (dev.Name.Length + 1) * 2);
+            StringToPointer(dev.Name, entry.wszGuid);
+            return entry;
+        }
+
+        internal static void StartAPScan(WZCDevice dev)
+        {
+            uint ret, q = 0;
+            lock (WZCLock)
+            {
+                INTF_ENTRY entry = NewEntry(dev);
+                ret = WZCRefreshInterface(IntPtr.Zero, INTF.INTF_LIST_SCAN, ref entry, ref q);
+                LocalFree(entry.wszGuid);
+                if (ret != ERROR_SUCCESS)
+                {
+                    throw new System.IO.IOException(String.Format(
+                        "WZCMan(StartAPScan): {0}", GetLastErrorMessage()));
+                }
+            }
+        }
+
+        /// <summary>
+        /// Reads the available (BSSID) or preferred list; each WZC_WLAN_CONFIG record becomes an
+        /// AccessPoint. An empty list gives an empty array.
+        /// </summary>
+        internal static unsafe AccessPoint[] GetAPList(WZCDevice dev, SCANTYPE type)
+        {
+            uint ret, q = 0;
+            ArrayList al = new ArrayList();
+            lock (WZCLock)
+            {
+                INTF_ENTRY entry = NewEntry(dev);
+                INTF flag = type == SCANTYPE.available ? INTF.INTF_BSSIDLIST : INTF.INTF_PREFLIST;
+                ret = WZCQueryInterface(IntPtr.Zero, (uint)flag, ref entry, ref q);
+                LocalFree(entry.wszGuid);
+                if (ret != ERROR_SUCCESS)
+                {
+                    throw new System.IO.IOException(String.Format(
+                        "WZCMan(GetAPList): {0}", GetLastErrorMessage()));
+                }
+                RAW_DATA rd = type == SCANTYPE.available ? entry.rdBSSIDList : entry.rdStSSIDList;
+                if (rd.pData != IntPtr.Zero)
+                {
+                    int size = Marshal.SizeOf(typeof(WZC_WLAN_CONFIG));
+                    long first = rd.pData.ToInt64() + Marshal.OffsetOf(typeof(WZC_802_11_CONFIG_LIST), "Config").ToInt64();
+                    for (int i = 0; i < Marshal.ReadInt32(rd.pData); i++)
+                    {
+                        WZC_WLAN_CONFIG c = (WZC_WLAN_CONFIG)Marshal.PtrToStructure(
+                            (IntPtr)(first + i * size), typeof(WZC_WLAN_CONFIG));
+                        byte[] id = new byte[Math.Min(c.Ssid.SsidLength, 32)];
+                        Marshal.Copy((IntPtr)(&c.Ssid.Ssid_0), id, 0, id.Length);
+                        // DSConfig is the frequency in kHz.
+                        int mhz = (int)(c.Configuration.DSConfig / 1000);
+                        int chan = mhz == 2484 ? 14 : (mhz - (mhz < 5000 ? 2407 : 5000)) / 5;
+                        AccessPoint ap = new AccessPoint(c, c.MacAddress, c.Rssi, c.InfrastructureMode,
+                            Encoding.UTF8.GetString(id, 0, id.Length), c.Privacy, chan);
+                        ap.AuthenticationMode = c.AuthenticationMode;
+                        al.Add(ap);
+                    }
+                    LocalFree(rd.pData);
+                }
+            }
+            AccessPoint[] list = (AccessPoint[])al.ToArray(typeof(AccessPoint));
+            if (type == SCANTYPE.available)
+                dev.accessPoints = list;
+            return list;
+        }
+
+        /// <summary>
+        /// Writes the preferred list. WZC_802_11_CONFIG_LIST holds one entry, so only the first AP
+        /// of the list is sent.
+        /// </summary>
+        internal static unsafe void SetPrefListTwo(WZCDevice dev, AccessPoint[] list)
+        {
+            uint ret, q = 0;
+            WZC_802_11_CONFIG_LIST cl = new WZC_802_11_CONFIG_LIST();
+            cl.NumberOfItems = 1;
+            cl.Config.Length = (uint)Marshal.SizeOf(typeof(WZC_WLAN_CONFIG));
+            cl.Config.MacAddress = list[0].MAC;
+            cl.Config.InfrastructureMode = list[0].InfrastructureMode;
+            cl.Config.Privacy = list[0].Privacy;
+            cl.Config.AuthenticationMode = list[0].AuthenticationMode;
+            byte[] id = Encoding.UTF8.GetBytes(list[0].SSID);
+            cl.Config.Ssid.SsidLength = (uint)Math.Min(id.Length, 32);
+            Marshal.Copy(id, 0, (IntPtr)(&cl.Config.Ssid.Ssid_0), (int)cl.Config.Ssid.SsidLength);
+            lock (WZCLock)
+            {
+                INTF_ENTRY entry = NewEntry(dev);
+                entry.rdStSSIDList.dwDataLen = (uint)Marshal.SizeOf(typeof(WZC_802_11_CONFIG_LIST));
+                entry.rdStSSIDList.pData = LocalAlloc(MemoryAllocFlags.LPtr, (int)entry.rdStSSIDList.dwDataLen);
+                Marshal.StructureToPtr(cl, entry.rdStSSIDList.pData, false);
+                ret = WZCSetInterface(IntPtr.Zero, INTF.INTF_PREFLIST, ref entry, ref q);
+                LocalFree(entry.rdStSSIDList.pData);
+                LocalFree(entry.wszGuid);
+                if (ret != ERROR_SUCCESS)
+                {
+                    throw new System.IO.IOException(String.Format(
+                        "WZCMan(SetPrefListTwo): {0}", GetLastErrorMessage()));
+                }
+            }
+        }
+
         internal enum IOCTL
         {
             /// <summary>
