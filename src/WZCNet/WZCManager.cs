@@ -274,10 +274,11 @@ namespace WZCNet
 
         public static void Close()
         {
-            // Closes both handles without checking them, and leaves the fields set, so Init will
-            // still treat the connection as open.
+            // Closes both handles without checking them, and clears the fields so Init can open
+            // them again.
             CloseHandle(DriverHandle);
             CloseHandle(NdisuioHandle);
+            DriverHandle = NdisuioHandle = IntPtr.Zero;
         }
 
         public static void Init()
@@ -500,9 +501,9 @@ namespace WZCNet
                             (IntPtr)(first + i * size), typeof(WZC_WLAN_CONFIG));
                         byte[] id = new byte[Math.Min(c.Ssid.SsidLength, 32)];
                         Marshal.Copy((IntPtr)(&c.Ssid.Ssid_0), id, 0, id.Length);
-                        // DSConfig is the frequency in kHz.
+                        // DSConfig is the frequency in kHz; 0 (no frequency) gives channel 0.
                         int mhz = (int)(c.Configuration.DSConfig / 1000);
-                        int chan = mhz == 2484 ? 14 : (mhz - (mhz < 5000 ? 2407 : 5000)) / 5;
+                        int chan = mhz == 2484 ? 14 : mhz >= 5000 ? (mhz - 5000) / 5 : mhz > 2407 ? (mhz - 2407) / 5 : 0;
                         AccessPoint ap = new AccessPoint(c, c.MacAddress, c.Rssi, c.InfrastructureMode,
                             Encoding.UTF8.GetString(id, 0, id.Length), c.Privacy, chan);
                         ap.AuthenticationMode = c.AuthenticationMode;
