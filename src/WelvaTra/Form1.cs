@@ -106,6 +106,8 @@ namespace WelvaTra
 			// Uses the first wireless device; with none, indexing throws before the worker starts.
 			WZCManager.CurrentDevice=devs[0];
 
+			// The worker's first act is an Invoke, which needs the window handle.
+			CreateHandle();
 			mainthread=new Thread(new ThreadStart(Runner));
 			mainthread.Start();
 		}
@@ -113,7 +115,7 @@ namespace WelvaTra
 		/// <summary>
 		/// Clears running and blocks until Runner sets finished, so WZCManager.Close runs only
 		/// after the worker has left its loop. Runner checks running only between sleeps of up to 5
-		/// s, so this wait can take several seconds.
+		/// s, so this wait can take several seconds; meanwhile the worker's Invoke calls still run.
 		/// </summary>
 		protected override void OnClosed(EventArgs e)
 		{
@@ -122,6 +124,7 @@ namespace WelvaTra
 			while(!finished)
 			{
 				Console.WriteLine("Waiting");
+				Application.DoEvents();
 				Thread.Sleep(1000);
 			}
 			WZCManager.Close();
