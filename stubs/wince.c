@@ -145,7 +145,7 @@ static ADAPTER *find(const uint16_t *name, int exact)
 
 static void *copy(const void *src, size_t n)
 {
-	void *p = malloc(n ? n : 1);
+	void *p = malloc(n);
 	memcpy(p, src, n);
 	return p;
 }
