@@ -78,8 +78,9 @@ namespace WelvaTra
 		private bool running = false;
 		private ControlInvoker invoker;
 
-		private Hashtable seenAps = new Hashtable();
-		private Hashtable obtaintIPAps=new Hashtable();
+		// The menu handlers clear the first two on the UI thread while the worker fills them.
+		private Hashtable seenAps = Hashtable.Synchronized(new Hashtable());
+		private Hashtable obtaintIPAps=Hashtable.Synchronized(new Hashtable());
 		private Hashtable internetAps = new Hashtable();
 		private int timeBetweenConnectAttempts = 5000;
 		private int waitTimeForConnect = 20000;
@@ -361,7 +362,7 @@ namespace WelvaTra
 
 							if(ip!="0.0.0.0" && ip!="127.0.0.1")
 							{
-								obtaintIPAps.Add(tap.MAC,tap);
+								obtaintIPAps[tap.MAC]=tap;
 								invoker.Invoke(new MethodCallInvoker(addItemToListBox),debugListBox,"Have IP "+ip+" trying web");
 								try
 								{

@@ -113,15 +113,15 @@ namespace WelvaTra.Tests
 		{
 			Start(Wifi.Cafe);
 			WaitFor(() => Internet.Contains("Cafe"));
+			Click("Clear Seen List");
+			Assert.Empty(Seen);
+			WaitFor(() => Internet.Count(s => s == "Cafe") == 2);
+			Assert.Equal(new[] { "Cafe" }, Seen);
+			Assert.Equal(2, Debug.Count(l => l == "Trying Cafe -50"));
+
 			Click("Clear Internet Available List");
 			Assert.Empty(Internet);
 			Assert.Equal(new[] { "Cafe" }, Seen);
-
-			Click("Clear Seen List");
-			Assert.Empty(Seen);
-			WaitFor(() => Internet.Contains("Cafe"));
-			Assert.Equal(new[] { "Cafe" }, Seen);
-			Assert.Equal(2, Debug.Count(l => l == "Trying Cafe -50"));
 
 			Click("Clear all and restart");
 			Assert.Empty(Internet);
