@@ -4,7 +4,7 @@
  * service (wzcsapi.dll) and the NDISUIO driver with a Wi-Fi card behind it. It is no driver:
  * the adapters and access points come from the text file named by WELVATRA_WIFI, read again
  * at each scan (see README.md). Built as libcoredll.so, with libwzcsapi.so a link to it, so both
- * DLL names share one state. Layouts follow the C# declarations in WZCManager.cs and NDIS.cs.
+ * DLL names share one state. Layouts are the native ones that WZCManager.cs and NDIS.cs mirror.
  */
 #include <errno.h>
 #include <stdint.h>
@@ -23,7 +23,7 @@
 #define MAX_APS 64
 
 typedef struct { uint32_t dwDataLen; void *pData; } RAW_DATA;
-typedef struct { uint32_t SsidLength; int64_t Ssid[4]; } SSID;
+typedef struct { uint32_t SsidLength; uint8_t Ssid[32]; } SSID;
 typedef struct {
 	uint32_t Length, BeaconPeriod, ATIMWindow, DSConfig;
 	uint32_t FHConfig[4];
@@ -40,9 +40,9 @@ typedef struct {
 	int32_t Privacy, Rssi, NetworkTypeInUse;
 	CONFIGURATION Configuration;
 	int32_t InfrastructureMode;
-	int64_t SupportedRates;
+	uint8_t SupportedRates[8];
 	uint32_t KeyIndex, KeyLength;
-	int64_t KeyMaterial[4];
+	uint8_t KeyMaterial[32];
 	int32_t AuthenticationMode;
 	RAW_DATA rdUserData;
 	EAPOL_PARAMS EapolParams;
@@ -68,7 +68,6 @@ typedef struct {
 } ADAPTER;
 
 static ADAPTER adapters[MAX_ADAPTERS];
-static uint16_t *keys[MAX_ADAPTERS];
 static int nadapters;
 static WLAN_CONFIG aps[MAX_APS];
 static int links[MAX_APS];
@@ -132,14 +131,16 @@ static uint32_t load(void)
 	return 0;
 }
 
-/* The adapter of that name. A device name from DeviceIoControl is not zero-terminated, so there
-   only the GUID's length is compared (exact 0). */
-static ADAPTER *find(const uint16_t *name, int exact)
+/* The adapter of that zero-terminated name. */
+static ADAPTER *find(const uint16_t *name)
 {
-	for (int i = 0; name && i < nadapters; i++)
-		if (!memcmp(adapters[i].guid, name, adapters[i].len * 2) &&
-		    (!exact || name[adapters[i].len] == 0))
+	for (int i = 0; name && i < nadapters; i++) {
+		size_t n = 0;
+		while (n < adapters[i].len && name[n] == adapters[i].guid[n])
+			n++;
+		if (n == adapters[i].len && name[n] == 0)
 			return &adapters[i];
+	}
 	return NULL;
 }
 
@@ -155,6 +156,9 @@ static void *copy(const void *src, size_t n)
 void *CreateFile(const char *name, uint32_t access, uint32_t share, uint32_t sa,
 		 uint32_t disposition, uint32_t flags, int template_file)
 {
+	/* Without an input file there is no Wi-Fi card, so neither driver's device exists. */
+	if (load())
+		return (void *)-1;
 	if (!strcmp(name, "ZCF1:"))
 		return ZCF_HANDLE;
 	if (!strcmp(name, "UIO1:"))
@@ -212,7 +216,7 @@ int DeviceIoControl(void *h, int code, void *in, int in_size, void *out, int out
 		errno = EINVAL;
 		return 0;
 	}
-	if (!(a = find(q->ptcDeviceName, 0))) {
+	if (!(a = find(q->ptcDeviceName))) {
 		errno = ENODEV;
 		return 0;
 	}
@@ -228,8 +232,16 @@ uint32_t WZCEnumInterfaces(void *server, INTFS_KEY_TABLE *table)
 	uint32_t ret = load();
 	if (ret)
 		return ret;
+	/* One buffer, freed by the caller with LocalFree: the table, then the GUID strings. */
+	size_t n = nadapters * sizeof(uint16_t *);
 	for (int i = 0; i < nadapters; i++)
-		keys[i] = adapters[i].guid;
+		n += (adapters[i].len + 1) * 2;
+	uint16_t **keys = nadapters ? calloc(1, n) : NULL;
+	uint16_t *text = (uint16_t *)(keys + nadapters);
+	for (int i = 0; i < nadapters; i++) {
+		keys[i] = memcpy(text, adapters[i].guid, adapters[i].len * 2);
+		text += adapters[i].len + 1;
+	}
 	table->dwNumIntfs = nadapters;
 	table->pIntfs = keys;
 	return 0;
@@ -240,7 +252,7 @@ uint32_t WZCRefreshInterface(void *server, uint32_t flags, INTF_ENTRY *e, uint32
 	uint32_t ret = (flags & INTF_LIST_SCAN) ? load() : 0;
 	if (ret)
 		return ret;
-	if (!find(e->wszGuid, 1))
+	if (!find(e->wszGuid))
 		return fail(ENODEV);
 	*out = flags & INTF_LIST_SCAN;
 	return 0;
@@ -248,7 +260,7 @@ uint32_t WZCRefreshInterface(void *server, uint32_t flags, INTF_ENTRY *e, uint32
 
 uint32_t WZCQueryInterface(void *server, uint32_t flags, INTF_ENTRY *e, uint32_t *out)
 {
-	ADAPTER *a = find(e->wszGuid, 1);
+	ADAPTER *a = find(e->wszGuid);
 	if (!a)
 		return fail(ENODEV);
 	*out = 0;
@@ -271,7 +283,7 @@ uint32_t WZCQueryInterface(void *server, uint32_t flags, INTF_ENTRY *e, uint32_t
 
 uint32_t WZCSetInterface(void *server, uint32_t flags, INTF_ENTRY *e, uint32_t *out)
 {
-	ADAPTER *a = find(e->wszGuid, 1);
+	ADAPTER *a = find(e->wszGuid);
 	if (!a)
 		return fail(ENODEV);
 	*out = 0;

@@ -114,12 +114,12 @@ namespace WZCNet
     {
         Ndis802_11ReloadWEPKeys
     };
-    [StructLayout(LayoutKind.Sequential)]
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
     public struct NDIS_802_11_SSID
     {
         /// <summary>
         /// The four longs after the length stand in for a fixed 32-byte SSID array; SsidLength says
-        /// how many of those bytes are meaningful.
+        /// how many of those bytes are meaningful. Pack = 4 keeps them right after the length.
         /// </summary>
         public uint SsidLength;
         public long Ssid_0;

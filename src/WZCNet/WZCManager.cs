@@ -170,12 +170,12 @@ namespace WZCNet
         #endregion
 
         #region common structure elements
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode, Pack = 4)]
         public struct NDIS_802_11_SSID
         {
             /// <summary>
             /// The 32 SSID bytes are split into four 8-byte longs so the struct marshals at a fixed
-            /// size without an array.
+            /// size without an array. Pack = 4 keeps them right after the length, as natively.
             /// </summary>
             public uint SsidLength;
             //	UCHAR		Ssid[32];
@@ -302,13 +302,14 @@ namespace WZCNet
                     NdisuioHandle = CreateFile("UIO1:",
                         GENERIC_READ | GENERIC_WRITE, 0, 0, OPEN_EXISTING,
                         FILE_ATTRIBUTE_NORMAL, INVALID_HANDLE_VALUE);
-                    // Only the zero-config handle is checked here, and only against zero.
-                    if (DriverHandle == IntPtr.Zero)
+                    // A device that cannot be opened gives the invalid handle value; then both
+                    // handles are closed and cleared, so Init can be tried again.
+                    if (DriverHandle == (IntPtr)INVALID_HANDLE_VALUE || NdisuioHandle == (IntPtr)INVALID_HANDLE_VALUE)
                     {
-                        CloseHandle(DriverHandle);
-                        DriverHandle = IntPtr.Zero;
+                        string error = GetLastErrorMessage();
+                        Close();
                         throw new System.IO.IOException(String.Format(
-                            "WZC: {0}", GetLastErrorMessage()));
+                            "WZC: {0}", error));
                     }
                 }
             }
@@ -342,7 +343,7 @@ namespace WZCNet
             {
                 Console.WriteLine("failed");
                 throw new System.IO.IOException(String.Format(
-                    "WZCMan: {0}", GetLastErrorMessage()));
+                    "WZCMan: {0}", GetLastErrorMessage(ret)));
             }
             else
             {
@@ -356,6 +357,8 @@ namespace WZCNet
                 {
                     for (i = 0; i < intfs.dwNumIntfs; i++)
                         al.Add(new WZCDevice(PointerToString(intfs.pIntfs[i].wszGuid), ""));
+                    // The service returns the table and its GUID strings in one buffer.
+                    LocalFree((IntPtr)intfs.pIntfs);
                 }
             }
             // The cache is replaced only after a successful enumeration; on failure the earlier
@@ -380,7 +383,8 @@ namespace WZCNet
 
                     // Requires a current device; a null CurrentDevice throws before any driver
                     // call.
-                    char[] name = CurrentDevice.Name.ToCharArray();
+                    // The driver reads the name up to a terminating zero.
+                    char[] name = (CurrentDevice.Name + "\0").ToCharArray();
                     // The char array is pinned so the driver can read the name through the pointer
                     // for the whole call.
                     fixed (char* n = &name[0])
@@ -420,7 +424,7 @@ namespace WZCNet
                 {
                     throw new System.IO.IOException(
                         String.Format("WZCMan(QueryContext): {0}",
-                        GetLastErrorMessage()));
+                        GetLastErrorMessage(ret)));
                 }
                 return result;
             }
@@ -438,7 +442,7 @@ namespace WZCNet
                     != ERROR_SUCCESS)
                 {
                     throw new System.IO.IOException(String.Format(
-                        "WZCMan(GetAPList): {0}", GetLastErrorMessage()));
+                        "WZCMan(SetContext): {0}", GetLastErrorMessage(ret)));
                 }
             }
         }
@@ -466,7 +470,7 @@ namespace WZCNet
                 if (ret != ERROR_SUCCESS)
                 {
                     throw new System.IO.IOException(String.Format(
-                        "WZCMan(StartAPScan): {0}", GetLastErrorMessage()));
+                        "WZCMan(StartAPScan): {0}", GetLastErrorMessage(ret)));
                 }
             }
         }
@@ -488,7 +492,7 @@ namespace WZCNet
                 if (ret != ERROR_SUCCESS)
                 {
                     throw new System.IO.IOException(String.Format(
-                        "WZCMan(GetAPList): {0}", GetLastErrorMessage()));
+                        "WZCMan(GetAPList): {0}", GetLastErrorMessage(ret)));
                 }
                 RAW_DATA rd = type == SCANTYPE.available ? entry.rdBSSIDList : entry.rdStSSIDList;
                 if (rd.pData != IntPtr.Zero)
@@ -547,7 +551,7 @@ namespace WZCNet
                 if (ret != ERROR_SUCCESS)
                 {
                     throw new System.IO.IOException(String.Format(
-                        "WZCMan(SetPrefListTwo): {0}", GetLastErrorMessage()));
+                        "WZCMan(SetPrefListTwo): {0}", GetLastErrorMessage(ret)));
                 }
             }
         }
@@ -723,7 +727,8 @@ namespace WZCNet
             // 1st element in the list -- make life simpler by only allowing 1 item -- don't bother with the loop
             public WZC_WLAN_CONFIG Config;
         }
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        // Pack = 4: the longs stand in for byte arrays, which have no 8-byte alignment.
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode, Pack = 4)]
         internal struct WZC_WLAN_CONFIG
         {
             internal uint Length;
@@ -882,12 +887,16 @@ namespace WZCNet
             }
         }
 
-        public static String GetLastErrorMessage()
+        /// <summary>
+        /// The WZC calls return their error code instead of setting the last error, so their
+        /// callers pass that code; without one the last error is read.
+        /// </summary>
+        public static String GetLastErrorMessage(uint code = 0)
         {
             StringBuilder buffer = new StringBuilder(1024);
             // Must run right after the failing native call, before another call overwrites the
             // last error.
-            int err = Marshal.GetLastWin32Error();
+            int err = code != 0 ? (int)code : Marshal.GetLastWin32Error();
             FormatMessage(
                 FORMAT_MESSAGE_FROM_SYSTEM | FORMAT_MESSAGE_IGNORE_INSERTS,
                 (string)null,

@@ -30,6 +30,9 @@ namespace WelvaTra.Tests
 			Assert.Equal(2, WZCManager.Devices.Length);
 			Assert.Throws<IOException>(() => WZCManager.Init());
 			WZCManager.Close();
+			File.Delete(Wifi.File); // no Wi-Fi card: the drivers cannot be opened
+			Assert.Contains("No such file", Assert.Throws<IOException>(() => WZCManager.Init()).Message);
+			Wifi.Write();
 			WZCManager.Init();
 		}
 
@@ -77,6 +80,8 @@ namespace WelvaTra.Tests
 			Assert.True(WZCManager.CONNECTED);
 			device.SetPrefferedList(new[] { aps[1] });
 			Assert.False(WZCManager.CONNECTED);
+			WZCManager.CurrentDevice = new WZCDevice("", "");
+			Assert.Contains("No such device", Assert.Throws<IOException>(() => WZCManager.CONNECTED).Message);
 		}
 
 		[Fact]
