@@ -80,7 +80,7 @@ namespace WelvaTra
 
 		// The menu handlers clear the first two on the UI thread while the worker fills them.
 		private Hashtable seenAps = Hashtable.Synchronized(new Hashtable());
-		private Hashtable obtaintIPAps=Hashtable.Synchronized(new Hashtable());
+		private Hashtable obtainedIPAps=Hashtable.Synchronized(new Hashtable());
 		private Hashtable internetAps = new Hashtable();
 		private int timeBetweenConnectAttempts = 5000;
 		private int waitTimeForConnect = 20000;
@@ -284,9 +284,9 @@ namespace WelvaTra
 						// to 1 are considered.
 						if(ap.AuthenticationMode==NDIS_802_11_AUTHENTICATION_MODE.Ndis802_11AuthModeOpen && ap.InfrastructureMode==NDIS_802_11_NETWORK_INFRASTRUCTURE.Ndis802_11Infrastructure && ap.Privacy==1)
 						{
-							AccessPoint storedapD=(AccessPoint)seenAps[ap.MAC];
+							AccessPoint storedAp=(AccessPoint)seenAps[ap.MAC];
 							invoker.Invoke(new MethodCallInvoker(addItemToListBox),debugListBox,ap.SSID+" "+ap.SignalStrength);
-							if(storedapD==null)
+							if(storedAp==null)
 							{
 								seenAps.Add(ap.MAC,ap);
 								invoker.Invoke(new MethodCallInvoker(addItemToListBox),foundListBox,ap.SSID);
@@ -298,10 +298,10 @@ namespace WelvaTra
 								// A known AP is retried only if it never yielded an IP and now
 								// reports a stronger signal. The stored entry is replaced, so the
 								// next scan compares against the new strength.
-								if(!obtaintIPAps.Contains(ap.MAC)) //no ip, try this one
-									if(ap.SignalStrength>storedapD.SignalStrength)
+								if(!obtainedIPAps.Contains(ap.MAC)) //no ip, try this one
+									if(ap.SignalStrength>storedAp.SignalStrength)
 									{
-										seenAps[storedapD.MAC]=ap;
+										seenAps[storedAp.MAC]=ap;
 										toTry.Push(ap);
 									}
 							}
@@ -337,7 +337,7 @@ namespace WelvaTra
 						{		
 							invoker.Invoke(new MethodCallInvoker(addItemToListBox),debugListBox,"Connected to "+tap.SSID);
 							string ip="";
-							System.Threading.Thread.Sleep(1000);; //wait for other stuff to happen, not totally sure how it works yet
+							System.Threading.Thread.Sleep(1000); //wait for other stuff to happen, not totally sure how it works yet
 							invoker.Invoke(new MethodCallInvoker(addItemToListBox),debugListBox,"Requesting IP Address");
 							// Reads the host address five times, 2 s apart, which gives the lease
 							// about 10 s. Only the last read is kept and tested.
@@ -362,7 +362,7 @@ namespace WelvaTra
 
 							if(ip!="0.0.0.0" && ip!="127.0.0.1")
 							{
-								obtaintIPAps[tap.MAC]=tap;
+								obtainedIPAps[tap.MAC]=tap;
 								invoker.Invoke(new MethodCallInvoker(addItemToListBox),debugListBox,"Have IP "+ip+" trying web");
 								try
 								{
@@ -451,16 +451,16 @@ namespace WelvaTra
 		{
 			internetAps.Clear();
 			internetListbox.Items.Clear();
-			// Clearing obtaintIPAps lets APs that already gave an IP be retried when their signal
+			// Clearing obtainedIPAps lets APs that already gave an IP be retried when their signal
 			// improves.
-			obtaintIPAps.Clear();
+			obtainedIPAps.Clear();
 		}
 
 		private void clearAllMenuItem_Click(object sender, System.EventArgs e)
 		{
 			internetAps.Clear();
 			internetListbox.Items.Clear();
-			obtaintIPAps.Clear();
+			obtainedIPAps.Clear();
 
 			seenAps.Clear();
 			foundListBox.Items.Clear();
