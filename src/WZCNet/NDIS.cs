@@ -123,7 +123,7 @@ namespace WZCNet
         /// </summary>
         public uint SsidLength;
         public long Ssid_0;
-        public long Sssid_1;
+        public long Ssid_1;
         public long Ssid_2;
         public long Ssid_3;
     };

@@ -32,7 +32,7 @@ namespace WZCNet
                 char* pcDest = (char*)dest.ToPointer();
                 int i;
                 for (i = 0; i < src.Length; i++)
-                    pcDest[i] = (char)pc[i];
+                    pcDest[i] = pc[i];
                 pcDest[i] = (char)0;
             }
         }
@@ -83,7 +83,7 @@ namespace WZCNet
         // Handle to the zero config driver.
         private static IntPtr DriverHandle = IntPtr.Zero;
         // Handle to the ndisuio driver.
-        private static IntPtr NdisuioHandle = (IntPtr)0;
+        private static IntPtr NdisuioHandle = IntPtr.Zero;
 
         #region ndis driver data
         /// <summary>
@@ -179,10 +179,10 @@ namespace WZCNet
             /// </summary>
             public uint SsidLength;
             //	UCHAR		Ssid[32];
-            // 4 longs totals 32 bytes in size 1ong == 8 bytes
+            // 4 longs totals 32 bytes in size, 1 long == 8 bytes
             // this is just to make life easier.
             public long Ssid_0;
-            public long Sssid_1;
+            public long Ssid_1;
             public long Ssid_2;
             public long Ssid_3;
         }
@@ -374,8 +374,6 @@ namespace WZCNet
                 // when called with the same buffer pointer for input and output, only one buffer needs to be at least
                 // the size of the larger of the input and output buffers.
                 byte[] bOut = new byte[1000];
-                // The same pinned buffer serves as input and output, so it has to be large enough
-                // for the bigger of the two.
                 fixed (byte* pPtr = &bOut[0])
                 {
                     NDISUIO_QUERY_OID* pNSO = (NDISUIO_QUERY_OID*)pPtr;
@@ -578,7 +576,7 @@ namespace WZCNet
             /// </summary>
             TMMS_INFINITE = 0x70000000,
             TMMS_DEFAULT_TR = 3 * 1000,
-            TMMS_DEFAULT_TC = 0x70000000,
+            TMMS_DEFAULT_TC = TMMS_INFINITE,
             TMMS_DEFAULT_TP = 2 * 1000,
             TMMS_DEFAULT_TF = 60 * 1000,
             TMMS_DEFAULT_TD = 5 * 1000,
@@ -586,7 +584,7 @@ namespace WZCNet
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         internal struct INTFS_KEY_TABLE
         {
-            unsafe public uint dwNumIntfs;
+            public uint dwNumIntfs;
             /// <summary>
             /// Points into memory owned by the service; entries are read straight from it.
             /// </summary>
@@ -847,8 +845,7 @@ namespace WZCNet
         internal static IntPtr LocalAlloc(
             MemoryAllocFlags uFlags, int uBytes)
         {
-            IntPtr hPtr = IntPtr.Zero;
-            hPtr = LocalAllocCE((int)uFlags, uBytes);
+            IntPtr hPtr = LocalAllocCE((int)uFlags, uBytes);
 
             // Allocation failure becomes an exception, so callers never get back a zero pointer.
             if (hPtr == IntPtr.Zero)
@@ -864,23 +861,21 @@ namespace WZCNet
 
         public static void LocalFree(IntPtr hMem)
         {
-            IntPtr hPtr = IntPtr.Zero;
             // Zero and -1 are rejected before the native free is attempted.
             CheckHandle(hMem);
-            hPtr = LocalFreeCE(hMem);
+            IntPtr hPtr = LocalFreeCE(hMem);
 
             // A non-null return value indicates failure. 
             if (hPtr != IntPtr.Zero)
             {
                 throw new System.IO.IOException("Invalid Handle Value");
             }
-            return;
         }
 
         internal static void CheckHandle(IntPtr hPtr)
         {
             // Treats both null and the all-ones invalid handle value as bad.
-            if ((hPtr == IntPtr.Zero) || ((int)hPtr == -1))
+            if ((hPtr == IntPtr.Zero) || ((int)hPtr == INVALID_HANDLE_VALUE))
             {
                 throw new System.IO.IOException(
                     "Invalid Handle Value");
@@ -899,7 +894,7 @@ namespace WZCNet
             int err = code != 0 ? (int)code : Marshal.GetLastWin32Error();
             FormatMessage(
                 FORMAT_MESSAGE_FROM_SYSTEM | FORMAT_MESSAGE_IGNORE_INSERTS,
-                (string)null,
+                null,
                 err,
                 1024,
                 buffer,
