@@ -256,15 +256,15 @@ namespace WZCNet
 	/// </summary>
 	public class WZCDevice
 	{
-		private string n;
-		private string d;
+		private string name;
+		private string description;
 
 		internal AccessPoint[] accessPoints;
 
 		public WZCDevice(String name, String desc)
 		{
-			n=name;
-			d=desc;
+			this.name=name;
+			description=desc;
 			accessPoints=new AccessPoint[0];
 		}
 
@@ -275,7 +275,7 @@ namespace WZCNet
 		{
 			get
 			{
-				return n;
+				return name;
 			}
 		}
 
@@ -286,7 +286,7 @@ namespace WZCNet
 		{
 			get
 			{
-				return d;
+				return description;
 			}
 		}
 
@@ -344,7 +344,7 @@ namespace WZCNet
 
 		public override string ToString()
 		{
-			return d;
+			return description;
 		}
 	}
 }
